@@ -83,3 +83,15 @@ public record AppUpdateInfo(
     [property: JsonPropertyName("update_available")] bool UpdateAvailable,
     [property: JsonPropertyName("sha256")] string? Sha256 = null,
     [property: JsonPropertyName("size_bytes")] long? SizeBytes = null);
+
+public record InitQrResponse;
+
+public record QrStatusResponse;
+
+public record AckQrRequest;
+
+public record OrderStatusResponse;
+
+public record BalanceHistoryResponse;
+
+public record BalanceHistoryEntry;

@@ -27,7 +27,7 @@ public static class CoreProfileAdapter
         // source key when one is given, otherwise by matching "remarks" against the selected tag,
         // falling back to the first row; its first non-utility outbound can then move the choice
         // to another core.
-        if (requested == VpnCoreKind.Auto && profile is not null && profile.Format == ProfileFormat.Xray && profile.Body.TrimStart().StartsWith('[') &&
+        if (requested == VpnCoreKind.Auto && profile is not null && profile.Format == ProfileFormat.XraySubscription && profile.Body.TrimStart().StartsWith('[') &&
             JsonNode.Parse(profile.Body)!.AsArray().OfType<JsonObject>().ToArray() is { } rows &&
             ((sourceKey is null ? rows.FirstOrDefault(r => selectedTag is not null && r["remarks"]?.ToString() == selectedTag) :
               rows.FirstOrDefault(r => Subscription.XraySubscriptionParser.ParseServers(new JsonArray(r.DeepClone()).ToJsonString()).FirstOrDefault()?.SourceKey == sourceKey)) ?? rows.FirstOrDefault()) is { } row)
@@ -42,7 +42,7 @@ public static class CoreProfileAdapter
         }
         // Only Xray-format profiles may run on a core other than their native one; any other full
         // profile must stay on its own core.
-        if (profile is not null && profile.Format != ProfileFormat.Xray && resolved != native) throw new ArgumentException($"Полный профиль {Label(native)} нельзя без потерь запустить через {Label(resolved)}. Выберите Авто или {Label(native)}.");
+        if (profile is not null && profile.Format != ProfileFormat.XraySubscription && resolved != native) throw new ArgumentException($"Полный профиль {Label(native)} нельзя без потерь запустить через {Label(resolved)}. Выберите Авто или {Label(native)}.");
         return resolved;
     }
     public static void Validate(LocalProfile profile)
@@ -50,8 +50,8 @@ public static class CoreProfileAdapter
         if (profile.Format == ProfileFormat.AmneziaWG) { AmneziaConfig.Validate(profile.Body); return; }
         // An Xray subscription array is checked only for local file references; other Xray bodies
         // are not checked here, and both return before the object-only checks below.
-        if (profile.Format == ProfileFormat.Xray && profile.Body.TrimStart().StartsWith('[')) ValidateReferences(JsonNode.Parse(profile.Body));
-        if (profile.Format == ProfileFormat.Xray) return;
+        if (profile.Format == ProfileFormat.XraySubscription && profile.Body.TrimStart().StartsWith('[')) ValidateReferences(JsonNode.Parse(profile.Body));
+        if (profile.Format == ProfileFormat.XraySubscription) return;
         // The depth limit of 48 bounds the recursive walks that follow, since each one descends
         // one level per nested node.
         var root = JsonNode.Parse(profile.Body, documentOptions: new() { MaxDepth = 48 }) as JsonObject ?? throw new ArgumentException("Некорректная конфигурация.");
@@ -74,7 +74,7 @@ public static class CoreProfileAdapter
     public static IReadOnlyList<string> ServerHosts(LocalProfile profile)
     {
         if (profile.Format == ProfileFormat.AmneziaWG) return AmneziaConfig.Validate(profile.Body);
-        if (profile.Format == ProfileFormat.Xray) return ProfileImport.Servers(profile).Select(s => s.Host).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        if (profile.Format == ProfileFormat.XraySubscription) return ProfileImport.Servers(profile).Select(s => s.Host).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var hosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Any "server" or "address" string that parses as a host name or IP is collected, as well
         // as the host of every absolute "url", so the bypass list also covers provider and rule
@@ -95,7 +95,7 @@ public static class CoreProfileAdapter
         // AmneziaWG runs its own config and routes by the profile's AllowedIPs, so the app's extra
         // routing options are refused instead of being dropped without notice.
         if (core == VpnCoreKind.AmneziaWG) { if (profile?.Format != ProfileFormat.AmneziaWG) throw new ArgumentException("Импортируйте родной AmneziaWG .conf-профиль."); Resolve(profile, core); Validate(profile); if (routing.BypassRuDirect || routing.DirectProcesses.Count > 0) throw new ArgumentException("AmneziaWG использует AllowedIPs профиля. Отключите дополнительные маршруты PriroRel."); return AmneziaConfig.Launch(profile.Body, port); }
-        if (profile is null || profile.Format == ProfileFormat.Xray)
+        if (profile is null || profile.Format == ProfileFormat.XraySubscription)
         {
             var config = Vpn.XrayConfigBuilder.BuildRunnableConfig(body, tag, sourceKey, routing, port);
             // The config is checked again after it is built because the builder works from the raw
