@@ -41,6 +41,12 @@ public record SubscriptionResponse(
     string Plan,
     [property: JsonPropertyName("user_agent_hint")] string UserAgentHint);
 
+[JsonSerializable(typeof(LoginRequest))]
+[JsonSerializable(typeof(RegisterRequest))]
+[JsonSerializable(typeof(TokenResponse))]
+[JsonSerializable(typeof(UserProfile))]
+[JsonSerializable(typeof(ApiErrorResponse))]
+[JsonSerializable(typeof(PublicIpInfo))]
 [JsonSerializable(typeof(UserDevice))]
 [JsonSerializable(typeof(DevicesResponse))]
 [JsonSerializable(typeof(DeleteDeviceRequest))]
@@ -83,6 +89,26 @@ public record AppUpdateInfo(
     [property: JsonPropertyName("update_available")] bool UpdateAvailable,
     [property: JsonPropertyName("sha256")] string? Sha256 = null,
     [property: JsonPropertyName("size_bytes")] long? SizeBytes = null);
+
+public record LoginRequest(string Email, string Password);
+
+public record RegisterRequest(string Email, string Password);
+
+public record TokenResponse(
+    [property: JsonPropertyName("access_token")] string AccessToken);
+
+public record UserProfile(
+    string Email,
+    string Plan,
+    [property: JsonPropertyName("traffic_used_bytes")] long TrafficUsedBytes,
+    [property: JsonPropertyName("traffic_limit_bytes")] long TrafficLimitBytes,
+    [property: JsonPropertyName("device_count")] int DeviceCount,
+    [property: JsonPropertyName("device_limit")] int DeviceLimit);
+
+public record PublicIpInfo(
+    string Ip,
+    string Country,
+    [property: JsonPropertyName("country_code")] string CountryCode);
 
 public record InitQrResponse;
 

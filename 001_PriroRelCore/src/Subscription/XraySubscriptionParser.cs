@@ -91,8 +91,9 @@ public static class XraySubscriptionParser
         if (string.IsNullOrWhiteSpace(host) || endpoint?["port"] is not JsonValue portValue || !portValue.TryGetValue<int>(out var port)) return null;
         var protocol = proxy["protocol"]!.ToString();
         var key = Key(row);
+        var tag = row["remarks"]?.ToString();
         return new ServerOption(
-            row["remarks"]?.ToString() ?? "",
+            string.IsNullOrWhiteSpace(tag) ? $"{host}:{port}" : tag,
             host,
             port,
             ProtocolLabels.GetValueOrDefault(protocol, protocol),
