@@ -117,7 +117,7 @@ internal sealed class ServiceState(IConfiguration configuration)
 
     public IResult Me(Account account, HttpRequest request)
     {
-        if (Register(account, request) is { } refused) return refused;
+        if (RecordDevice(account, request) is { } refused) return refused;
         lock (_gate)
             return Results.Ok(new UserProfile(account.Email, account.Plan.Name, 0, account.Plan.TrafficLimitBytes, account.Devices.Count, account.Plan.DeviceLimit));
     }
@@ -133,7 +133,7 @@ internal sealed class ServiceState(IConfiguration configuration)
         Account? account;
         lock (_gate) account = _accounts.Values.FirstOrDefault(a => a.ShortUuid == shortUuid);
         if (account is null) return Error(404, "Подписка не найдена");
-        if (Register(account, request) is { } refused) return refused;
+        if (RecordDevice(account, request) is { } refused) return refused;
         var host = configuration["ServerHost"] ?? "127.0.0.1";
         var links = Servers.Where(s => !s.Premium || account.Plan.Premium).Select(s => s.Link
             .Replace("{uuid}", account.Id.ToString()).Replace("{host}", host).Replace("{port}", s.Port.ToString()).Replace("{tag}", Uri.EscapeDataString(s.Tag)));
@@ -187,7 +187,7 @@ internal sealed class ServiceState(IConfiguration configuration)
     /// Records the calling device (x-hwid and the device headers); a new device past the plan's
     /// limit is refused.
     /// </summary>
-    private IResult? Register(Account account, HttpRequest request)
+    private IResult? RecordDevice(Account account, HttpRequest request)
     {
         var hwid = request.Headers["x-hwid"].ToString();
         if (hwid.Length == 0) return null;
