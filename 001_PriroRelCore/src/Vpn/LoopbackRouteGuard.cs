@@ -115,7 +115,7 @@ public static class LoopbackRouteGuard
         }
     }
 
-    private static bool RunRoute(string arguments)
+    internal static bool RunRoute(string arguments)
     {
         try
         {

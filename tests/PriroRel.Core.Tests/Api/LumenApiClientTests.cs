@@ -107,7 +107,7 @@ public class LumenApiClientTests(ServiceStub stub) : IClassFixture<ServiceStub>
     [Fact]
     public async Task ClosedPortGivesNetworkError()
     {
-        var port = FreePort();
+        var port = Ports.Free();
 
         var error = await Assert.ThrowsAsync<LumenApiException>(() => new LumenApiClient(baseAddress: new Uri($"http://127.0.0.1:{port}/")).AppUpdateAsync("standard", 1));
 
@@ -121,7 +121,7 @@ public class LumenApiClientTests(ServiceStub stub) : IClassFixture<ServiceStub>
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var open = new ServerOption("open", "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "VLESS");
-        var closed = open with { Tag = "closed", Port = FreePort() };
+        var closed = open with { Tag = "closed", Port = Ports.Free() };
 
         var results = await ServerPinger.PingAllAsync([open, closed]);
         listener.Stop();
@@ -129,14 +129,5 @@ public class LumenApiClientTests(ServiceStub stub) : IClassFixture<ServiceStub>
         Assert.Equal(ServerLatencyKind.Tcp, results[0].LatencyKind);
         Assert.NotNull(results[0].PingMs);
         Assert.Equal((ServerLatencyKind.Tcp, (int?)null), (results[1].LatencyKind, results[1].PingMs));
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
