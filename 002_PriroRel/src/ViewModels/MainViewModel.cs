@@ -623,17 +623,17 @@ public partial class MainViewModel : ObservableObject
         // zero.
         if (sec <= 0 || _lastRxBytes is null || _lastTxBytes is null)
         {
-            _lastRxBytes = sample.Value.RxBytes;
-            _lastTxBytes = sample.Value.TxBytes;
+            _lastRxBytes = sample.Value.ReceivedBytes;
+            _lastTxBytes = sample.Value.SentBytes;
             _lastSpeedAt = now;
             return;
         }
 
         // Clamped at 0 so a counter that resets or goes backwards never shows a negative speed.
-        var downBps = System.Math.Max(0, (sample.Value.RxBytes - _lastRxBytes.Value) / sec);
-        var upBps = System.Math.Max(0, (sample.Value.TxBytes - _lastTxBytes.Value) / sec);
-        _lastRxBytes = sample.Value.RxBytes;
-        _lastTxBytes = sample.Value.TxBytes;
+        var downBps = System.Math.Max(0, (sample.Value.ReceivedBytes - _lastRxBytes.Value) / sec);
+        var upBps = System.Math.Max(0, (sample.Value.SentBytes - _lastTxBytes.Value) / sec);
+        _lastRxBytes = sample.Value.ReceivedBytes;
+        _lastTxBytes = sample.Value.SentBytes;
         _lastSpeedAt = now;
 
         if (_dispatcher.HasThreadAccess)
@@ -1070,7 +1070,7 @@ public partial class MainViewModel : ObservableObject
             ApplyServersFromBody(
                 profile.Body,
                 startPing: profile.Format ==
-                    ProfileFormat.Sing);
+                    ProfileFormat.SingBox);
             RefreshProfileChoices();
         });
     }
@@ -1103,7 +1103,7 @@ public partial class MainViewModel : ObservableObject
             _profileEpoch++;
             _activeLocalProfile = selected;
             CorePreference =
-                selected?.Core ?? _library.ObvaFenCore;
+                selected?.Core ?? _library.NightLumenCore;
             // Cleared first so the previous profile's servers are neither shown nor selected while
             // the new ones load.
             ClearServers();
@@ -1111,7 +1111,7 @@ public partial class MainViewModel : ObservableObject
                 ApplyServersFromBody(
                     selected.Body,
                     startPing: selected.Format ==
-                        ProfileFormat.Sing);
+                        ProfileFormat.SingBox);
             else
                 await LoadServersAsync();
             NotifyProfileUi();
@@ -1133,7 +1133,7 @@ public partial class MainViewModel : ObservableObject
             ApplyServersFromBody(
                 profile.Body,
                 startPing:
-                    profile.Format == ProfileFormat.Sing);
+                    profile.Format == ProfileFormat.SingBox);
             return;
         }
 
@@ -1174,7 +1174,7 @@ public partial class MainViewModel : ObservableObject
             _activeLocalProfile = refreshed;
             ApplyServersFromBody(
                 refreshed.Body,
-                startPing: refreshed.Format == ProfileFormat.Sing);
+                startPing: refreshed.Format == ProfileFormat.SingBox);
             NotifyProfileUi();
         }
         catch
@@ -1270,13 +1270,13 @@ public partial class MainViewModel : ObservableObject
                     SubscriptionBody,
                     SelectedServerTag,
                     ActiveProfileName,
-                    SourceKey: server?.SourceKey,
-                    Routing: new TunnelRoutingOptions(
+                    ServerSourceKey: server?.SourceKey,
+                    RoutingOptions: new TunnelRoutingOptions(
                         BypassRussianSites,
                         DirectProcessPaths),
-                    LocalProfile: _activeLocalProfile,
-                    RequestedCore: core,
-                    TrafficMode: mode));
+                    Profile: _activeLocalProfile,
+                    Core: core,
+                    CaptureMode: mode));
             }
             if (wasConnected) await StopForProfileChangeAsync();
             CorePreference = core;
@@ -1342,7 +1342,7 @@ public partial class MainViewModel : ObservableObject
         {
             SaveLibrary(_library with
             {
-                ObvaFenCore = core,
+                NightLumenCore = core,
                 CaptureMode = mode
             });
             return;
@@ -1396,7 +1396,7 @@ public partial class MainViewModel : ObservableObject
             _profileEpoch++;
             _activeLocalProfile = remaining.FirstOrDefault();
             CorePreference = _activeLocalProfile?.Core
-                ?? _library.ObvaFenCore;
+                ?? _library.NightLumenCore;
             ClearServers();
             if (_activeLocalProfile is not null)
                 ApplyServersFromBody(
@@ -1447,7 +1447,7 @@ public partial class MainViewModel : ObservableObject
         _activeLocalProfile = _library.Profiles.FirstOrDefault(
             profile => profile.Id == _library.SelectedProfileId);
         CorePreference = _activeLocalProfile?.Core
-            ?? _library.ObvaFenCore;
+            ?? _library.NightLumenCore;
         RefreshProfileChoices();
         if (_activeLocalProfile is not null)
         {
@@ -2031,7 +2031,7 @@ public partial class MainViewModel : ObservableObject
             .Where(server => server.PingMs.HasValue)
             .ToList();
         var fastest = best
-            .Where(server => server.LatencyKind == ServerLatencyKind.TcpHandshake)
+            .Where(server => server.LatencyKind == ServerLatencyKind.Tcp)
             .OrderBy(server => server.PingMs)
             .ThenBy(server => server.Country)
             .ThenBy(server => server.ServerName)
@@ -2123,7 +2123,7 @@ public partial class MainViewModel : ObservableObject
                 SelectedServerTag!,
                 label,
                 ServerHost: serverSnapshot?.Host,
-                SourceKey: serverSnapshot?.SourceKey,
+                ServerSourceKey: serverSnapshot?.SourceKey,
                 new TunnelRoutingOptions(BypassRussianSites, DirectProcessPaths),
                 _activeLocalProfile,
                 CorePreference,

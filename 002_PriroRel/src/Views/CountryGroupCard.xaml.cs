@@ -3,7 +3,7 @@ using System.Linq;
 using PriroRel.Core.Api;
 using PriroRel.Helpers;
 using Microsoft.UI;
-using Microsoft.UI.Automation;
+using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
@@ -30,7 +30,7 @@ public sealed partial class CountryGroupCard : UserControl
     {
         return pingMs switch
         {
-            null when kind == ServerLatencyKind.None => UiResources.GetColor("TextSecondary"),
+            null when kind == ServerLatencyKind.Unknown => UiResources.GetColor("TextSecondary"),
             null => ColorHelper.FromArgb(255, 138, 146, 168),
             <= 90 => ColorHelper.FromArgb(255, 74, 222, 128),
             <= 180 => ColorHelper.FromArgb(255, 245, 197, 66),
@@ -46,9 +46,9 @@ public sealed partial class CountryGroupCard : UserControl
     {
         return server switch
         {
-            { PingMs: { } value, LatencyKind: ServerLatencyKind.Icmp } => $"≈ {value} ms",
+            { PingMs: { } value, LatencyKind: ServerLatencyKind.IcmpApproximate } => $"≈ {value} ms",
             { PingMs: { } value } => $"{value} ms",
-            { LatencyKind: ServerLatencyKind.Icmp } => "ping недоступен",
+            { LatencyKind: ServerLatencyKind.IcmpApproximate } => "ping недоступен",
             { LatencyKind: ServerLatencyKind.Tcp } => "таймаут",
             _ => isPinging ? "проверка…" : "не проверен"
         };
@@ -61,7 +61,7 @@ public sealed partial class CountryGroupCard : UserControl
             ServerLatencyKind.Tcp => server.PingMs.HasValue
                 ? "Медиана трёх TCP-подключений к серверу."
                 : "TCP-подключение не ответило за отведённое время.",
-            ServerLatencyKind.Icmp => server.PingMs.HasValue
+            ServerLatencyKind.IcmpApproximate => server.PingMs.HasValue
                 ? "Приблизительная ICMP-задержка до UDP-узла. Это не проверка Hysteria2-туннеля."
                 : "UDP-узел не отвечает на ICMP. Это не означает, что Hysteria2 недоступен.",
             _ => "Задержка ещё не измерена."

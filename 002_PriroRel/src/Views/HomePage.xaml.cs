@@ -248,7 +248,7 @@ public sealed partial class HomePage : Page
         // "Fastest" needs at least one server measured by a reachability probe, the same rule used
         // for the fastest marker.
         FastestServerButton.IsEnabled = !_vm.IsPinging && _vm.Countries.SelectMany(c => c.Servers).Any(
-            s => s.PingMs.HasValue && s.LatencyKind == Core.Api.ServerLatencyKind.ReachabilityProbe);
+            s => s.PingMs.HasValue && s.LatencyKind == Core.Api.ServerLatencyKind.Tcp);
         RefreshServerList();
 
         // The selected server is matched by Id first and by Tag when no Id matches.
@@ -369,7 +369,7 @@ public sealed partial class HomePage : Page
             "country" => filtered.OrderBy(server => server.Country).ThenBy(server => server.ServerName).ThenBy(server => server.ProtocolLabel),
             "name" => filtered.OrderBy(server => server.ServerName).ThenBy(server => server.Country).ThenBy(server => server.ProtocolLabel),
             "protocol" => filtered.OrderBy(server => server.ProtocolLabel).ThenBy(server => server.RouteLabel).ThenBy(server => server.Country).ThenBy(server => server.ServerName),
-            _ => filtered.OrderBy(server => server.PingMs is null ? server.LatencyKind == Core.Api.ServerLatencyKind.ReachabilityProbeUnavailable ? 3 : 2 : server.LatencyKind == Core.Api.ServerLatencyKind.ReachabilityProbe ? 0 : 1)
+            _ => filtered.OrderBy(server => server.PingMs is null ? server.LatencyKind == Core.Api.ServerLatencyKind.IcmpApproximate ? 3 : 2 : server.LatencyKind == Core.Api.ServerLatencyKind.Tcp ? 0 : 1)
                 .ThenBy(server => server.PingMs ?? int.MaxValue).ThenBy(server => server.Country).ThenBy(server => server.ServerName),
         };
 
@@ -401,7 +401,7 @@ public sealed partial class HomePage : Page
         // and Id tie-breaks keep the same server marked when pings are equal. The result is null
         // when nothing qualifies, so no card is flagged.
         var fastestServerId = allServers
-            .Where(server => server.PingMs.HasValue && server.LatencyKind == Core.Api.ServerLatencyKind.ReachabilityProbe)
+            .Where(server => server.PingMs.HasValue && server.LatencyKind == Core.Api.ServerLatencyKind.Tcp)
             .OrderBy(server => server.PingMs)
             .ThenBy(server => server.Country)
             .ThenBy(server => server.ServerName)
@@ -587,7 +587,7 @@ public sealed partial class HomePage : Page
         if (_vm == null) return;
         if (!_vm.IsAuthenticated)
         {
-            _vm.ShowNightLumen();
+            _vm.ShowObvaFen();
             return;
         }
         var dialog = new ContentDialog
@@ -600,7 +600,7 @@ public sealed partial class HomePage : Page
         };
         // Choosing the primary button switches to the service profile.
         if (await dialog.ShowAsync() == ContentDialogResult.Primary)
-            await _vm.SelectProfileAsync("nightlumen");
+            await _vm.SelectProfileAsync("obvafen");
     }
 
     private async void OnImportProfile(object sender, RoutedEventArgs e)

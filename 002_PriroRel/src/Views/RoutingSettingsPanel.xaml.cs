@@ -95,10 +95,10 @@ public sealed partial class RoutingSettingsPanel : UserControl
         }
 
         var hasError = !string.IsNullOrWhiteSpace(_viewModel.RoutingSettingsError);
-        // An error takes precedence. Otherwise Connected or Reconnecting shows the pending icon,
+        // An error takes precedence. Otherwise Connected or Connecting shows the pending icon,
         // and any other status shows the success icon.
         var applyPending = !hasError
-            && _viewModel.VpnStatus is Core.Api.VpnStatus.Connected or Core.Api.VpnStatus.Reconnecting;
+            && _viewModel.VpnStatus is Core.Api.VpnStatus.Connected or Core.Api.VpnStatus.Connecting;
         ApplyNoticeText.Text = _viewModel.RoutingSettingsStatusLabel;
         ApplyNoticeIcon.Glyph = hasError ? "\uEA39" : applyPending ? "\uE895" : "\uE73E";
         ApplyNoticeIcon.Foreground = hasError
