@@ -81,12 +81,20 @@ public static class XraySubscriptionParser
         (row["outbounds"] as JsonArray)?.OfType<JsonObject>()
             .FirstOrDefault(o => o["protocol"]?.ToString() is { } p && p is not ("freedom" or "blackhole" or "dns"));
 
+    /// <summary>
+    /// The server entry of an outbound: vnext[0], servers[0] or the settings themselves.
+    /// </summary>
+    internal static JsonObject? Endpoint(JsonObject proxy)
+    {
+        var settings = proxy["settings"] as JsonObject;
+        return (settings?["vnext"]?[0] ?? settings?["servers"]?[0] ?? settings) as JsonObject;
+    }
+
     private static ServerOption? ToServer(JsonObject row)
     {
         var proxy = ProxyOutbound(row);
         if (proxy is null) return null;
-        var settings = proxy["settings"] as JsonObject;
-        var endpoint = settings?["vnext"]?[0] ?? settings?["servers"]?[0] ?? settings;
+        var endpoint = Endpoint(proxy);
         var host = endpoint?["address"]?.ToString();
         if (string.IsNullOrWhiteSpace(host) || endpoint?["port"] is not JsonValue portValue || !portValue.TryGetValue<int>(out var port)) return null;
         var protocol = proxy["protocol"]!.ToString();
