@@ -95,12 +95,13 @@ public sealed class VpnEngineTests : IDisposable
     }
 
     [Fact]
-    public async Task MissingCoreExecutableEndsInErrorWithNothingStarted()
+    public async Task MissingCoreExecutableThrowsAndEndsInErrorWithNothingStarted()
     {
-        await _engine.ConnectAsync(ProxySession(VpnCoreKind.Xray));
+        var error = await Assert.ThrowsAsync<IOException>(() => _engine.ConnectAsync(ProxySession(VpnCoreKind.Xray)));
 
         Assert.Equal([VpnStatus.Connecting, VpnStatus.Error], _statuses);
-        Assert.Contains("Xray отсутствует в сборке", _engine.LastError);
+        Assert.Contains("Xray отсутствует в сборке", error.Message);
+        Assert.Equal(error.Message, _engine.LastError);
         Assert.False(_engine.HasSystemProxyLease);
         Assert.True(_backend.Read().SameAs(Before));
     }
@@ -112,7 +113,7 @@ public sealed class VpnEngineTests : IDisposable
         File.WriteAllText(core, "#!/bin/sh\necho \"Failed to start: unknown transport\" >&2\nexit 23\n");
         File.SetUnixFileMode(core, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-        await _engine.ConnectAsync(ProxySession(VpnCoreKind.Xray));
+        await Assert.ThrowsAsync<IOException>(() => _engine.ConnectAsync(ProxySession(VpnCoreKind.Xray)));
 
         Assert.Equal(VpnStatus.Error, _engine.Status);
         Assert.Contains("код 23", _engine.LastError);
