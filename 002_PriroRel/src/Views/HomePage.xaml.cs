@@ -148,6 +148,7 @@ public sealed partial class HomePage : Page
             UpdaterCard.ViewModel = _vm;
             RefreshUi();
             RefreshDashboard();
+            RefreshDevices();
         }
     }
 
@@ -186,6 +187,71 @@ public sealed partial class HomePage : Page
         {
             DispatcherQueue.TryEnqueue(RefreshDashboard);
         }
+        else if (args.PropertyName is nameof(MainViewModel.Devices) or nameof(MainViewModel.DevicesError))
+        {
+            DispatcherQueue.TryEnqueue(RefreshDevices);
+        }
+    }
+
+    /// <summary>
+    /// One row per account device, rebuilt from scratch like the routing panel's process rows.
+    /// </summary>
+    private void RefreshDevices()
+    {
+        if (_vm is null) return;
+        DevicesPanel.Children.Clear();
+        foreach (var device in _vm.Devices) DevicesPanel.Children.Add(CreateDeviceRow(device));
+        DevicesErrorText.Text = _vm.DevicesError ?? "";
+        DevicesErrorText.Visibility = _vm.DevicesError is null ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    private UIElement CreateDeviceRow(Core.Api.UserDevice device)
+    {
+        var textPanel = new StackPanel { Spacing = 2 };
+        textPanel.Children.Add(new TextBlock
+        {
+            Text = device.DeviceModel,
+            Foreground = (Brush)Application.Current.Resources["TextPrimary"],
+            FontSize = 13,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        });
+        textPanel.Children.Add(new TextBlock
+        {
+            Text = $"{device.Platform} {device.OsVersion}" + (device.IsCurrent ? " · это устройство" : ""),
+            Foreground = (Brush)Application.Current.Resources["TextSecondary"],
+            FontSize = 10,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        });
+
+        // Tag carries the hwid so one shared handler knows which device the row removes.
+        var remove = new Button
+        {
+            Tag = device.Hwid,
+            Width = 34,
+            Height = 34,
+            Padding = new Thickness(0),
+            Content = new FontIcon
+            {
+                Glyph = "\uE74D",
+                FontSize = 12,
+                Foreground = (Brush)Application.Current.Resources["ErrorRed"]
+            }
+        };
+        remove.Click += OnRemoveDevice;
+        ToolTipService.SetToolTip(remove, $"Удалить {device.DeviceModel} из аккаунта");
+
+        var grid = new Grid { ColumnSpacing = 10 };
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Grid.SetColumn(remove, 1);
+        grid.Children.Add(textPanel);
+        grid.Children.Add(remove);
+        return grid;
+    }
+
+    private async void OnRemoveDevice(object sender, RoutedEventArgs e)
+    {
+        if (_vm is not null && sender is Button { Tag: string hwid }) await _vm.RemoveDeviceAsync(hwid);
     }
 
     private void RefreshUi()
@@ -212,7 +278,7 @@ public sealed partial class HomePage : Page
             item.IsChecked = (string?)item.Tag == _vm.CorePreference.ToString();
         ImportProfileButton.IsEnabled = QuickImportProfileButton.IsEnabled = UpdateProfileButton.IsEnabled = DeleteProfileButton.IsEnabled = ProfilePicker.IsEnabled;
         DeleteProfileButton.Visibility = _vm.IsPersonalProfile ? Visibility.Visible : Visibility.Collapsed;
-        LogoutLink.Visibility = _vm.IsAuthenticated ? Visibility.Visible : Visibility.Collapsed;
+        LogoutLink.Visibility = DevicesCard.Visibility = _vm.IsAuthenticated ? Visibility.Visible : Visibility.Collapsed;
         ProfileStatusText.Text = $"{_vm.ProfileStatusLabel} · Ядро: {_vm.CoreLabel}";
         Helpers.CoreAccentTheme.Apply(_vm.AccentHex);
         WorkspaceAtmosphere.SetAccent(_vm.AccentHex);
