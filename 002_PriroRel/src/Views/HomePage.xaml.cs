@@ -712,8 +712,9 @@ public sealed partial class HomePage : Page
         };
         // Import runs only on the primary button. RefreshUi runs either way so enabled states
         // match the view model again.
+        // The TextBox keeps line breaks as a lone '\r', and the parsers split lines on '\n'.
         if (await dialog.ShowAsync() == ContentDialogResult.Primary)
-            await _vm.ImportProfileAsync(name.Text, input.Text);
+            await _vm.ImportProfileAsync(name.Text, input.Text.ReplaceLineEndings("\n"));
         RefreshUi();
     }
 
