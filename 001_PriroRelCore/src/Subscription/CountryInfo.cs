@@ -81,7 +81,7 @@ public static class CountryInfo
 
     /// <summary>
     /// Uses the first token that is not ignored. If every token is ignored, the whole normalised
-    /// tag is used. An empty tag throws at the title-case step.
+    /// tag is used. A tag that normalises to nothing gives no country and the code "XX".
     /// </summary>
     public static (string Country, string CountryCode) GuessFromTag(string tag)
     {
@@ -105,6 +105,11 @@ public static class CountryInfo
             }
 
             return (NameRu(token.ToUpperInvariant()), token.ToUpperInvariant());
+        }
+
+        if (token.Length == 0)
+        {
+            return ("", "XX");
         }
 
         var title = char.ToUpper(token[0]) + token[1..];

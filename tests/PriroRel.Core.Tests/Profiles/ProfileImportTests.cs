@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using PriroRel.Core.Api;
 using PriroRel.Core.Profiles;
+using PriroRel.Core.Subscription;
 
 namespace PriroRel.Core.Tests.Profiles;
 
@@ -27,6 +28,15 @@ public class ProfileImportTests
         var server = Assert.Single(ProfileImport.Servers(ProfileImport.Parse("VMess", Samples.Vmess)));
 
         Assert.Equal(("Poland VMess", "pl.example.net", "VMess · gRPC · TLS"), (server.Tag, server.Host, server.DisplayLabel));
+    }
+
+    [Fact]
+    public void TagThatNamesNoCountryGroupsUnknown()
+    {
+        var servers = ProfileImport.Servers(ProfileImport.Parse("Arrow", Samples.Reality.Replace("#Netherlands-1", "#→")));
+
+        var group = Assert.Single(CountryInfo.GroupServers(servers.Select(CountryInfo.WithTagGuess)));
+        Assert.Equal(("", "XX"), (group.Country, group.CountryCode));
     }
 
     [Fact]
