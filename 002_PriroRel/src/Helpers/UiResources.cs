@@ -16,12 +16,13 @@ internal static class UiResources
     public static Color GetColor(string key)
     {
         // Only solid brushes carry a single colour; gradients fall back too.
-        if (Application.Current.Resources[key] is SolidColorBrush brush)
+        if (Application.Current.Resources.TryGetValue(key, out var value) && value is SolidColorBrush brush)
             return brush.Color;
         return Fallback;
     }
 
     public static Brush GetBrush(string key)
-        => Application.Current.Resources[key] as Brush
-           ?? new SolidColorBrush(Fallback);
+        => Application.Current.Resources.TryGetValue(key, out var value) && value is Brush brush
+            ? brush
+            : new SolidColorBrush(Fallback);
 }
