@@ -619,9 +619,12 @@ public partial class MainViewModel : ObservableObject
         if (sample is null) return;
         var now = System.DateTime.UtcNow;
         var sec = (now - _lastSpeedAt).TotalSeconds;
+        // The baseline is read once, since a disconnect on the UI thread may clear it.
+        var lastRx = _lastRxBytes;
+        var lastTx = _lastTxBytes;
         // The first sample, or zero elapsed time, only records a baseline and avoids a division by
         // zero.
-        if (sec <= 0 || _lastRxBytes is null || _lastTxBytes is null)
+        if (sec <= 0 || lastRx is null || lastTx is null)
         {
             _lastRxBytes = sample.Value.ReceivedBytes;
             _lastTxBytes = sample.Value.SentBytes;
@@ -630,8 +633,8 @@ public partial class MainViewModel : ObservableObject
         }
 
         // Clamped at 0 so a counter that resets or goes backwards never shows a negative speed.
-        var downBps = System.Math.Max(0, (sample.Value.ReceivedBytes - _lastRxBytes.Value) / sec);
-        var upBps = System.Math.Max(0, (sample.Value.SentBytes - _lastTxBytes.Value) / sec);
+        var downBps = System.Math.Max(0, (sample.Value.ReceivedBytes - lastRx.Value) / sec);
+        var upBps = System.Math.Max(0, (sample.Value.SentBytes - lastTx.Value) / sec);
         _lastRxBytes = sample.Value.ReceivedBytes;
         _lastTxBytes = sample.Value.SentBytes;
         _lastSpeedAt = now;
@@ -2047,6 +2050,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         await SelectServerAsync(fastest.Id);
+        if (SelectedServerId != fastest.Id) return;
         InfoMessage = $"Выбран самый быстрый сервер: {fastest.ServerName} ({fastest.PingMs} ms).";
     }
 
@@ -2212,6 +2216,7 @@ public partial class MainViewModel : ObservableObject
         SubscriptionBody = null;
         SelectedServerTag = null;
         SelectedServerId = null;
+        IsPinging = false;
         StartDashboardMonitors();
         NotifyProfileUi();
         NavigationRequested?.Invoke(typeof(HomePage));

@@ -336,8 +336,8 @@ public sealed partial class HomePage : Page
         // to the profiles section instead of toggling the VPN.
         var addsProfile = !_vm.Countries.SelectMany(c => c.Servers).Any();
         // Servers exist but none is selected and nothing is connected, so there is nothing to
-        // connect to. A connected session stays disconnectable.
-        if (!addsProfile && _vm.SelectedServerTag is null && _vm.VpnStatus != Core.Api.VpnStatus.Connected)
+        // connect to. A connected session or a pending proxy cleanup stays disconnectable.
+        if (!addsProfile && _vm.SelectedServerTag is null && _vm.VpnStatus != Core.Api.VpnStatus.Connected && !_vm.NeedsProxyCleanup)
             ConnectButton.IsEnabled = false;
         // Proxy cleanup takes priority over every status label.
         ConnectActionText.Text = _vm.NeedsProxyCleanup ? "Отключить прокси" : _vm.VpnStatus switch
