@@ -104,15 +104,15 @@ public sealed partial class AppUpdaterCard : UserControl
         // other stage falls back to gold with a lower border alpha.
         var (glyph, foregroundKey, borderColor) = _viewModel.UpdateStage switch
         {
-            AppUpdateStage.Ready => ("\uE73E", (string)"SuccessGreen",
+            AppUpdateStage.Ready => ("\uE73E", "SuccessGreen",
                 Color.FromArgb(0x66, 0x4A, 0xDE, 0x80)), // #4ADE80
-            AppUpdateStage.Installing => ("\uE896", (string)"SuccessGreen",
+            AppUpdateStage.Installing => ("\uE896", "SuccessGreen",
                 Color.FromArgb(0x66, 0x4A, 0xDE, 0x80)), // #4ADE80
-            AppUpdateStage.Error => ("\uEA39", (string)"ErrorRed",
+            AppUpdateStage.Error => ("\uEA39", "ErrorRed",
                 Color.FromArgb(0x66, 0xFF, 0x6B, 0x6B)), // #FF6B6B
-            AppUpdateStage.Downloading => ("\uE896", (string)"LumenOrange",
+            AppUpdateStage.Downloading => ("\uE896", "LumenOrange",
                 Color.FromArgb(0x66, 0xFF, 0x8A, 0x3D)), // #FF8A3D
-            _ => ("\uE895", (string)"LumenGold",
+            _ => ("\uE895", "LumenGold",
                 Color.FromArgb(0x3D, 0xF5, 0xC5, 0x42)) // #F5C542 с opacity 0.24
         };
 

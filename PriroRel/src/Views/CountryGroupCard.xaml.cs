@@ -86,7 +86,7 @@ public sealed partial class CountryGroupCard : UserControl
         var pingColor = PingColor(server.PingMs, server.LatencyKind);
         PingText.Foreground = new SolidColorBrush(pingColor);
         // The badge border reuses the ping colour at alpha 89 of 255, about 35% opacity.
-        PingBadge.BorderBrush = new SolidColorBrush(ColorHelper.FromArgb((byte)89, pingColor.R, pingColor.G, pingColor.B));
+        PingBadge.BorderBrush = new SolidColorBrush(ColorHelper.FromArgb(89, pingColor.R, pingColor.G, pingColor.B));
         ToolTipService.SetToolTip(PingBadge, PingTooltip(server));
 
         // Ordinal comparison; a null selectedId never matches, so no card appears selected.
