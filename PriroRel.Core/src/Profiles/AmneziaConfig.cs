@@ -26,7 +26,7 @@ public static class AmneziaConfig
     public static IReadOnlyList<string> Validate(string body)
     {
         // The size limit counts UTF-8 bytes, not chars.
-        if (string.IsNullOrWhiteSpace(body) || Encoding.UTF8.GetByteCount(body) > 5 * 1024 * 1024) throw Invalid();
+        if (string.IsNullOrWhiteSpace(body) || Encoding.UTF8.GetByteCount(body) > ProfileImport.MaximumBytes) throw Invalid();
         var iface = new Dictionary<string, string>(StringComparer.Ordinal);
         var peers = new List<Dictionary<string, string>>();
         Dictionary<string, string>? section = null;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
+using PriroRel.Core;
 using PriroRel.Core.Api;
 using PriroRel.Core.Profiles;
 using PriroRel.Core.Session;
@@ -304,7 +305,7 @@ public partial class MainViewModel : ObservableObject
     public bool ShowUpgrade =>
         IsAuthenticated && !IsPersonalProfile && Profile?.Plan != "premium";
 
-    public bool ShowCorpBadge => false;
+    public bool ShowCorpBadge => AppConfig.CorpBuild;
 
     public string AppVersionLabel => "Версия 1.2.0";
 
@@ -813,7 +814,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             const string releaseChannel = "standard";
-            var update = await _api.AppUpdateAsync(releaseChannel, 17);
+            var update = await _api.AppUpdateAsync(releaseChannel, AppConfig.VersionCode);
             // An update counts as available only when it also carries a non-blank URL.
             AvailableUpdate = update.UpdateAvailable && !string.IsNullOrWhiteSpace(update.Url)
                 ? update

@@ -26,11 +26,6 @@ public sealed partial class HomePage : Page
     private Storyboard? _tabSheen;
     private Storyboard? _sectionEntrance;
     private PriroRel.Core.Api.VpnStatus? _animatedStatus;
-    /// <summary>
-    /// 5 * 1024 * 1024 = 5242880. It caps the pasted text in characters and the picked file in
-    /// bytes.
-    /// </summary>
-    private const int CoreProfileAdapterTextLimit = 5 * 1024 * 1024;
 
     public HomePage()
     {
@@ -672,7 +667,7 @@ public sealed partial class HomePage : Page
     private async void OnImportProfile(object sender, RoutedEventArgs e)
     {
         if (_vm is null || _vm.IsLoading) return;
-        var input = new TextBox { Header = "HTTPS-подписка, VPN-ссылка, JSON или YAML", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 180, MaxLength = CoreProfileAdapterTextLimit };
+        var input = new TextBox { Header = "HTTPS-подписка, VPN-ссылка, JSON или YAML", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 180, MaxLength = Core.Profiles.ProfileImport.MaximumBytes };
         var name = new TextBox { Header = "Название", Text = "Личный профиль", MaxLength = 80 };
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = (global::Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["ErrorRed"] };
         var pick = new Button { Content = "Выбрать файл .json / .yaml / .txt" };
@@ -688,7 +683,7 @@ public sealed partial class HomePage : Page
                 var properties = await file.GetBasicPropertiesAsync();
                 // Thrown on purpose so the catch below shows the same size and encoding message as
                 // a read failure.
-                if (properties.Size > CoreProfileAdapterTextLimit) throw new IOException("Файл превышает 5 МБ.");
+                if (properties.Size > Core.Profiles.ProfileImport.MaximumBytes) throw new IOException("Файл превышает 5 МБ.");
                 input.Text = await FileIO.ReadTextAsync(file);
                 name.Text = Path.GetFileNameWithoutExtension(file.Name);
                 error.Text = "";
