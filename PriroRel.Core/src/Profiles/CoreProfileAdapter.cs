@@ -118,10 +118,10 @@ public static class CoreProfileAdapter
         var root = JsonNode.Parse(profile.Body)!.AsObject();
         if (core == VpnCoreKind.Xray)
         {
-            var tag2 = (root["inbounds"] as JsonArray)?.FirstOrDefault()?["tag"]?.ToString() ?? "socks-in";
+            var inboundTag = (root["inbounds"] as JsonArray)?.FirstOrDefault()?["tag"]?.ToString() ?? "socks-in";
             // All inbounds are replaced by a single unauthenticated SOCKS listener on loopback,
             // keeping the first inbound's tag so that routing rules which refer to it still match.
-            root["inbounds"] = new JsonArray(new JsonObject { ["tag"] = tag2, ["listen"] = "127.0.0.1", ["port"] = port, ["protocol"] = "socks", ["settings"] = new JsonObject { ["auth"] = "noauth", ["udp"] = true } });
+            root["inbounds"] = new JsonArray(new JsonObject { ["tag"] = inboundTag, ["listen"] = "127.0.0.1", ["port"] = port, ["protocol"] = "socks", ["settings"] = new JsonObject { ["auth"] = "noauth", ["udp"] = true } });
             foreach (var key in new[] { "api", "metrics", "observatory", "burstObservatory" }) root.Remove(key);
             root["log"] = new JsonObject { ["loglevel"] = "warning" };
         }
@@ -140,8 +140,8 @@ public static class CoreProfileAdapter
         }
         else
         {
-            var tag2 = (root["inbounds"] as JsonArray)?.FirstOrDefault()?["tag"]?.ToString() ?? "lumen-in";
-            root["inbounds"] = new JsonArray(new JsonObject { ["type"] = "mixed", ["tag"] = tag2, ["listen"] = "127.0.0.1", ["listen_port"] = port });
+            var inboundTag = (root["inbounds"] as JsonArray)?.FirstOrDefault()?["tag"]?.ToString() ?? "lumen-in";
+            root["inbounds"] = new JsonArray(new JsonObject { ["type"] = "mixed", ["tag"] = inboundTag, ["listen"] = "127.0.0.1", ["listen_port"] = port });
             root.Remove("experimental"); root.Remove("services"); root["log"] = new JsonObject { ["level"] = "warn", ["timestamp"] = false };
             // The route object is created when it is missing, so auto_detect_interface can always
             // be set.

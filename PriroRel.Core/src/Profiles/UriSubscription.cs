@@ -53,7 +53,7 @@ public static class UriSubscription
         {
             var tlsSettings = new JsonObject
             {
-                ["serverName"] = Get(query, host, "sni", "peer", "serverName"), ["allowInsecure"] = IsTrue(Get(query, "false", "insecure", "allow_insecure", "allowInsecure")), ["alpn"] = new JsonArray(Get(query, scheme == "tuic" ? "h3" : "h3", "alpn").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(v => (JsonNode?)JsonValue.Create(v)).ToArray())
+                ["serverName"] = Get(query, host, "sni", "peer", "serverName"), ["allowInsecure"] = IsTrue(Get(query, "false", "insecure", "allow_insecure", "allowInsecure")), ["alpn"] = new JsonArray(Get(query, "h3", "alpn").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(v => (JsonNode?)JsonValue.Create(v)).ToArray())
             };
             if (query.TryGetValue("pinSHA256", out var pin)) tlsSettings["lumenCertificatePin"] = pin;
             var tls = new JsonObject { ["security"] = "tls", ["tlsSettings"] = tlsSettings }; var settings = new JsonObject { ["address"] = host, ["port"] = port };
@@ -78,14 +78,14 @@ public static class UriSubscription
 
     private static JsonObject Vmess(string encoded)
     {
-        var root = JsonNode.Parse(Decode64(encoded.Split('#', 2)[0]))!.AsObject(); string gm(string key, string fallback = "") => root[key]?.ToString() ?? fallback;
-        var add = gm("add"); var port = int.Parse(gm("port")); if (add.Length == 0 || port is < 1 or > 65535 || !Guid.TryParse(gm("id"), out _)) throw new ArgumentException();
-        var q = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["type"] = gm("net", "tcp"), ["security"] = gm("tls", "none"), ["host"] = gm("host"), ["path"] = gm("path", "/"), ["sni"] = new[] { gm("sni"), gm("host"), add }.First(v => !string.IsNullOrWhiteSpace(v)), ["alpn"] = gm("alpn"), ["fp"] = gm("fp", "chrome") };
-        if (q["type"] == "grpc") q["serviceName"] = gm("path");
-        var stream = Stream($"{(add.Contains(':') ? "[" + add + "]" : add)}:{port}", q);
-        if (gm("type", "none") is not ("none" or "")) stream["tcpSettings"] = new JsonObject { ["header"] = new JsonObject { ["type"] = gm("type") } };
-        var user = new JsonObject { ["id"] = gm("id"), ["alterId"] = int.Parse(gm("aid", "0")), ["security"] = gm("scy", "auto") };
-        return new JsonObject { ["remarks"] = string.IsNullOrWhiteSpace(gm("ps")) ? "VMess" : gm("ps"), ["outbounds"] = new JsonArray(new JsonObject { ["tag"] = "proxy", ["protocol"] = "vmess", ["settings"] = new JsonObject { ["vnext"] = new JsonArray(new JsonObject { ["address"] = add, ["port"] = port, ["users"] = new JsonArray(user) }) }, ["streamSettings"] = stream }) };
+        var root = JsonNode.Parse(Decode64(encoded.Split('#', 2)[0]))!.AsObject(); string Field(string key, string fallback = "") => root[key]?.ToString() ?? fallback;
+        var add = Field("add"); var port = int.Parse(Field("port")); if (add.Length == 0 || port is < 1 or > 65535 || !Guid.TryParse(Field("id"), out _)) throw new ArgumentException();
+        var query = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["type"] = Field("net", "tcp"), ["security"] = Field("tls", "none"), ["host"] = Field("host"), ["path"] = Field("path", "/"), ["sni"] = new[] { Field("sni"), Field("host"), add }.First(v => !string.IsNullOrWhiteSpace(v)), ["alpn"] = Field("alpn"), ["fp"] = Field("fp", "chrome") };
+        if (query["type"] == "grpc") query["serviceName"] = Field("path");
+        var stream = Stream($"{(add.Contains(':') ? "[" + add + "]" : add)}:{port}", query);
+        if (Field("type", "none") is not ("none" or "")) stream["tcpSettings"] = new JsonObject { ["header"] = new JsonObject { ["type"] = Field("type") } };
+        var user = new JsonObject { ["id"] = Field("id"), ["alterId"] = int.Parse(Field("aid", "0")), ["security"] = Field("scy", "auto") };
+        return new JsonObject { ["remarks"] = string.IsNullOrWhiteSpace(Field("ps")) ? "VMess" : Field("ps"), ["outbounds"] = new JsonArray(new JsonObject { ["tag"] = "proxy", ["protocol"] = "vmess", ["settings"] = new JsonObject { ["vnext"] = new JsonArray(new JsonObject { ["address"] = add, ["port"] = port, ["users"] = new JsonArray(user) }) }, ["streamSettings"] = stream }) };
     }
 
     private static JsonObject Stream(string authority, Dictionary<string, string> query)
@@ -97,7 +97,7 @@ public static class UriSubscription
 
     private static string NormalizeShadowsocks(string link)
     {
-        var value = link[5..]; var fragments = value.IndexOf('#'); var before = fragments < 0 ? value : value[..fragments]; var after = fragments < 0 ? "" : value[fragments..];
+        var value = link[5..]; var fragment = value.IndexOf('#'); var before = fragment < 0 ? value : value[..fragment]; var after = fragment < 0 ? "" : value[fragment..];
         return !before.Contains('@') ? "ss://" + Decode64(before) + after : link;
     }
 
