@@ -13,8 +13,7 @@ public static class LoopbackRouteGuard
         try
         {
             using var ping = new System.Net.NetworkInformation.Ping();
-            PingReply r = ping.Send(System.Net.IPAddress.Loopback, 750);
-            return r.Status == IPStatus.Success;
+            return ping.Send(System.Net.IPAddress.Loopback, 750).Status == IPStatus.Success;
         }
         catch
         {

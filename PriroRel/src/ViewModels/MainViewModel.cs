@@ -761,7 +761,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     public async System.Threading.Tasks.Task LoginAsync(string email, string password)
     {
-        await RunAuthAsync(async () =>
+        await RunBusyAsync(async () =>
         {
             var response = await _api.LoginAsync(new LoginRequest(email.Trim(), password));
             _session.SaveToken(response.AccessToken);
@@ -782,7 +782,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        await RunAuthAsync(async () =>
+        await RunBusyAsync(async () =>
         {
             var response = await _api.RegisterAsync(new RegisterRequest(email.Trim(), password));
             _session.SaveToken(response.AccessToken);
@@ -1047,7 +1047,7 @@ public partial class MainViewModel : ObservableObject
     {
         if (IsLoading || IsReconfiguring || VpnStatus == VpnStatus.Connecting)
             return System.Threading.Tasks.Task.CompletedTask;
-        return RunAuthAsync(async () =>
+        return RunBusyAsync(async () =>
         {
             string? url = input.Trim()
                 .StartsWith("https://", System.StringComparison.OrdinalIgnoreCase)
@@ -1070,7 +1070,7 @@ public partial class MainViewModel : ObservableObject
             _profileEpoch++;
             _activeLocalProfile = profile;
             CorePreference = profile.Core;
-            // Only Sing-format profiles are pinged.
+            // Only sing-box profiles are pinged.
             ApplyServersFromBody(
                 profile.Body,
                 startPing: profile.Format ==
@@ -1081,7 +1081,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// The reserved id stands for the account service profile, and selecting it while signed out
-    /// opens the sign-in page instead. An id missing from the library throws, and RunAuthAsync
+    /// opens the sign-in page instead. An id missing from the library throws, and RunBusyAsync
     /// shows the error. The tunnel stops before anything is saved.
     /// </summary>
     public System.Threading.Tasks.Task SelectProfileAsync(string id)
@@ -1094,7 +1094,7 @@ public partial class MainViewModel : ObservableObject
             return System.Threading.Tasks.Task.CompletedTask;
         }
 
-        return RunAuthAsync(async () =>
+        return RunBusyAsync(async () =>
         {
             var selected = id == "obvafen"
                 ? null
@@ -1387,7 +1387,7 @@ public partial class MainViewModel : ObservableObject
         // The id is captured before the async block, because the block replaces
         // _activeLocalProfile.
         var removed = _activeLocalProfile.Id;
-        return RunAuthAsync(async () =>
+        return RunBusyAsync(async () =>
         {
             await StopForProfileChangeAsync();
             var remaining = _library.Profiles
@@ -1860,8 +1860,7 @@ public partial class MainViewModel : ObservableObject
     {
         try
         {
-            var st = VpnStatus;
-            var canMeasureLatency = st is not (VpnStatus.Connecting or VpnStatus.Connected);
+            var canMeasureLatency = VpnStatus is not (VpnStatus.Connecting or VpnStatus.Connected);
             if (IsCurrentPingGeneration(generation))
             {
                 RunOnUiThread(() =>
@@ -1882,8 +1881,7 @@ public partial class MainViewModel : ObservableObject
             {
                 await System.Threading.Tasks.Task.Delay(System.TimeSpan.FromMinutes(2), ct);
                 if (ct.IsCancellationRequested) break;
-                st = VpnStatus;
-                canMeasureLatency = st is not (VpnStatus.Connecting or VpnStatus.Connected);
+                canMeasureLatency = VpnStatus is not (VpnStatus.Connecting or VpnStatus.Connected);
                 if (canMeasureLatency)
                 {
                     if (IsCurrentPingGeneration(generation))
@@ -1986,8 +1984,7 @@ public partial class MainViewModel : ObservableObject
         var results = await ServerPinger.PingAllAsync(snapshot, ct);
         ct.ThrowIfCancellationRequested();
 
-        var st = VpnStatus;
-        var canMeasureLatency = st is not (VpnStatus.Connecting or VpnStatus.Connected);
+        var canMeasureLatency = VpnStatus is not (VpnStatus.Connecting or VpnStatus.Connected);
         if (!canMeasureLatency)
         {
             if (IsCurrentPingGeneration(generation))
@@ -2030,11 +2027,11 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     public async System.Threading.Tasks.Task SelectFastestServerAsync()
     {
-        var best = Countries
+        var measured = Countries
             .SelectMany(country => country.Servers)
             .Where(server => server.PingMs.HasValue)
             .ToList();
-        var fastest = best
+        var fastest = measured
             .Where(server => server.LatencyKind == ServerLatencyKind.Tcp)
             .OrderBy(server => server.PingMs)
             .ThenBy(server => server.Country)
@@ -2044,7 +2041,7 @@ public partial class MainViewModel : ObservableObject
         {
             InfoMessage = IsPinging
                 ? "Проверка задержки ещё идёт. Подождите несколько секунд."
-                : best.Count > 0
+                : measured.Count > 0
                     ? "Есть только приблизительный ICMP-ping UDP-серверов. Выберите такой сервер вручную."
                     : "Нет измеренных серверов. Нажмите «Обновить» и попробуйте снова.";
             return;
@@ -2233,7 +2230,7 @@ public partial class MainViewModel : ObservableObject
     /// Wraps any busy operation: it sets IsLoading, routes exception messages to ErrorMessage, and
     /// never throws.
     /// </summary>
-    private async System.Threading.Tasks.Task RunAuthAsync(System.Func<System.Threading.Tasks.Task> block)
+    private async System.Threading.Tasks.Task RunBusyAsync(System.Func<System.Threading.Tasks.Task> block)
     {
         IsLoading = true;
         ErrorMessage = null;
