@@ -63,8 +63,7 @@ public sealed class AppUpdateDownloader
         // one entry.
         foreach (var allowedHost in allowedHosts ?? DefaultAllowedHosts)
         {
-            var normalizedHost = NormalizeAllowedHost(allowedHost);
-            _allowedHosts.Add(normalizedHost);
+            _allowedHosts.Add(NormalizeAllowedHost(allowedHost));
         }
 
         // Unreachable when the defaults are used, but an empty caller-supplied list would

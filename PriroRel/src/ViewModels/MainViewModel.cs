@@ -721,8 +721,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var hwid = _session.GetOrCreateHwid();
-            var profile = await _api.MeAsync(token, hwid);
-            Profile = profile;
+            Profile = await _api.MeAsync(token, hwid);
             OnPropertyChanged(nameof(ShowUpgrade));
             IsAuthenticated = true;
             NavigationRequested?.Invoke(typeof(HomePage));
@@ -894,11 +893,10 @@ public partial class MainViewModel : ObservableObject
 
         try
         {
-            var path = await _updateDownloader.DownloadAsync(
+            DownloadedUpdatePath = await _updateDownloader.DownloadAsync(
                 update,
                 ResolveUpdateDownloadDirectory(),
                 progress);
-            DownloadedUpdatePath = path;
             UpdateDownloadPercent = 100;
             UpdateStage = AppUpdateStage.Ready;
         }
@@ -1532,8 +1530,7 @@ public partial class MainViewModel : ObservableObject
         var hwid = _session.GetOrCreateHwid();
         try
         {
-            var profile = await _api.MeAsync(token, hwid);
-            Profile = profile;
+            Profile = await _api.MeAsync(token, hwid);
             OnPropertyChanged(nameof(ShowUpgrade));
             await LoadDevicesAsync();
         }

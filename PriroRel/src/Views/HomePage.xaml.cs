@@ -552,8 +552,7 @@ public sealed partial class HomePage : Page
             DefaultButton = ContentDialogButton.Primary
         };
 
-        var result = await dlg.ShowAsync();
-        if (result == ContentDialogResult.Primary)
+        if (await dlg.ShowAsync() == ContentDialogResult.Primary)
         {
             await global::Windows.System.Launcher.LaunchUriAsync(new Uri("https://t.me/example_sales"));
         }
