@@ -76,7 +76,7 @@ public static class CoreAccentTheme
             {
                 // Skipped when the key is absent or is not a linear gradient, so a missing
                 // resource does not throw.
-                if (Application.Current.Resources[resourceKey]
+                if (Application.Current.Resources.TryGetValue(resourceKey, out var resource) && resource
                         is LinearGradientBrush applicationGradient)
                 {
                     foreach (var stop in applicationGradient.GradientStops)
